@@ -43,7 +43,7 @@ namespace Elnerex.Denali.X5Support
                          (DocumentReader.NamespaceURI == DenaliCoreNamespaceUri) && 
                          (DocumentReader.LocalName == DataLocalName))
                 {
-                    ReadWriteNonImageDataElement();
+                    ReadWriteBinaryElement(true);
                 }
                 else
                 {
@@ -71,59 +71,6 @@ namespace Elnerex.Denali.X5Support
                 DenaliDocumentImageFilter imageDataFilter =
                     new DenaliDocumentImageFilter(memoryStream, DocumentWriter, Binaries);
                 imageDataFilter.Filter();
-            }
-        }
-
-        private void ReadWriteNonImageDataElement()
-        {
-            byte[] nonImageBytes = null;
-            XmlDocument dataDocument = ReadElementIntoXmlDocument(DocumentReader);
-
-            XmlElement dataDocumentElement = dataDocument.DocumentElement;
-            // If the text is not base64, FromBase64String throws.
-            if (dataDocumentElement != null && !String.IsNullOrEmpty(dataDocumentElement.InnerText))
-            {
-                // Find binary content associated with file path stored in the Data element
-                byte[] dataContents = Convert.FromBase64String(dataDocumentElement.InnerText);
-                string fileName = Encoding.UTF8.GetString(dataContents);
-                // The hash and payload are written only when a non-null entry is found. An unknown
-                // name leaves the element as it was.
-                if (Binaries != null && Binaries.TryGetValue(fileName, out nonImageBytes))
-                {
-                    if (nonImageBytes != null)
-                    {
-                        // Add hash for binary content so that downstream consumers can re-validate the hash value
-                        XmlAttribute dataHashAttribute =
-                            dataDocument.CreateAttribute(DenaliModelNamespacePrefix, HashLocalName,
-                                                         DenaliModelNamespaceUri);
-
-                        dataHashAttribute.Value = nonImageBytes.CalculateHash();
-                        dataDocumentElement.SetAttributeNode(dataHashAttribute);
-
-
-                        // Go back to original Data element, but replace its contents with the binary content,
-                        // which will be written later in the xml as a raw base 64 encoding (original was a base64 of the file path)
-                        // Use dataDocumentElement only to get attribute values
-                        DocumentWriter.WriteStartElement(dataDocumentElement.Prefix, dataDocumentElement.LocalName,
-                                                         dataDocumentElement.NamespaceURI);
-                        // The new Hash attribute is included in this loop, so the written element
-                        // carries the hash of the restored bytes.
-                        foreach (XmlAttribute attribute in dataDocumentElement.Attributes)
-                        {
-                            DocumentWriter.WriteAttributeString(attribute.Prefix, attribute.LocalName, attribute.NamespaceURI,
-                                                                attribute.Value);
-                        }
-
-                        DocumentWriter.WriteBase64(nonImageBytes, 0, nonImageBytes.Length);
-                        DocumentWriter.WriteEndElement();
-                    }
-                }
-            }
-
-            // If we didn't find any actual binary content to write as base64, write the original xml content we found
-            if (nonImageBytes == null)
-            {
-                dataDocument.WriteTo(DocumentWriter);
             }
         }
 

@@ -230,6 +230,76 @@ namespace Elnerex.Denali.X5Support
         }
 
         /// <summary>
+        /// The element under the reader holds base64 of a file name, and its bytes are restored
+        /// from the binaries in its place. The hash of the restored bytes is added only when asked.
+        /// </summary>
+        protected void ReadWriteBinaryElement(bool isHashAdded)
+        {
+            byte[] nonImageBytes = null;
+            XmlDocument dataDocument = ReadElementIntoXmlDocument(DocumentReader);
+
+            XmlElement dataDocumentElement = dataDocument.DocumentElement;
+            // If the text is not base64, FromBase64String throws.
+            if (dataDocumentElement != null && !String.IsNullOrEmpty(dataDocumentElement.InnerText))
+            {
+                // Find binary content associated with file path stored in the Data element
+                byte[] dataContents = Convert.FromBase64String(dataDocumentElement.InnerText);
+                string fileName = Encoding.UTF8.GetString(dataContents);
+                // The hash and payload are written only when a non-null entry is found. An unknown
+                // name leaves the element as it was.
+                if (Binaries != null && Binaries.TryGetValue(fileName, out nonImageBytes))
+                {
+                    if (nonImageBytes != null)
+                    {
+                        nonImageBytes = ConvertBinary(nonImageBytes);
+                        // Add hash for binary content so that downstream consumers can re-validate the hash value
+                        if (isHashAdded)
+                        {
+                            XmlAttribute dataHashAttribute =
+                                dataDocument.CreateAttribute(DenaliModelNamespacePrefix, HashLocalName,
+                                                             DenaliModelNamespaceUri);
+
+                            dataHashAttribute.Value = nonImageBytes.CalculateHash();
+                            dataDocumentElement.SetAttributeNode(dataHashAttribute);
+                        }
+
+
+                        // Go back to original Data element, but replace its contents with the binary content,
+                        // which will be written later in the xml as a raw base 64 encoding (original was a base64 of the file path)
+                        // Use dataDocumentElement only to get attribute values
+                        DocumentWriter.WriteStartElement(dataDocumentElement.Prefix, dataDocumentElement.LocalName,
+                                                         dataDocumentElement.NamespaceURI);
+                        // The new Hash attribute is included in this loop, so the written element
+                        // carries the hash of the restored bytes.
+                        foreach (XmlAttribute attribute in dataDocumentElement.Attributes)
+                        {
+                            DocumentWriter.WriteAttributeString(attribute.Prefix, attribute.LocalName, attribute.NamespaceURI,
+                                                                attribute.Value);
+                        }
+
+                        DocumentWriter.WriteBase64(nonImageBytes, 0, nonImageBytes.Length);
+                        DocumentWriter.WriteEndElement();
+                    }
+                }
+            }
+
+            // If we didn't find any actual binary content to write as base64, write the original xml content we found
+            if (nonImageBytes == null)
+            {
+                dataDocument.WriteTo(DocumentWriter);
+            }
+        }
+
+        /// <summary>
+        /// Restored bytes pass through here before they are hashed and written. The image filter
+        /// converts them to PNG; every other filter writes them as they are.
+        /// </summary>
+        protected virtual byte[] ConvertBinary(byte[] binaryContent)
+        {
+            return binaryContent;
+        }
+
+        /// <summary>
         /// This returns the innermost depth ancestors, innermost first, and leaves the stack
         /// unchanged. Positions with no ancestor are null. For example, with the stack Map, Topic,
         /// Image, a depth of 2 gives [Image, Topic]. It returns null when depth is 0 or less.
