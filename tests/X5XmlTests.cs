@@ -4,6 +4,7 @@ using System.IO;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
+using System.Xml.XPath;
 using Elnerex.Denali.X5Support;
 using Xunit;
 
@@ -84,6 +85,11 @@ namespace Elnerex.Tests
             Assert.Equal(new Guid(Convert.FromBase64String(MapId)), reader.GetMapId());
 
             Assert.Throws<InvalidDataException>(() => new X5XmlReader(ToStream(MapXml("", ""))).GetMapId());
+
+            // A failed conversion is not cached: the Id is not read from the half-converted map.
+            X5XmlReader failing = new X5XmlReader(ToStream(MapXml("xmlns:m='" + M + "' OId='" + MapId + "'", "<ap:Topic OId='a' m:Id='b'/>")));
+            Assert.Throws<XmlException>(() => failing.GetBase64MapId());
+            Assert.Throws<XmlException>(() => failing.GetBase64MapId());
         }
 
         private static string DenaliXml()
@@ -108,6 +114,19 @@ namespace Elnerex.Tests
             Assert.Null(stripped.Element(Ap + "Topic").Element(Cor + "Base64").Attribute(M + "Hash"));
             Assert.Null(stripped.Element(C + "DenaliOnly"));
             Assert.Equal(MapId, (string)stripped.Attribute("OId"));
+
+            // A failed conversion is not cached: a second write fails the same way and writes nothing.
+            X5XmlWriter failing = new X5XmlWriter(new XPathDocument(ToStream(
+                "<c:Map xmlns:c='" + C + "' xmlns:m='" + M + "' m:Id='" + MapId + "'><c:Topic m:Id='a' OId='b'/></c:Map>")));
+            for (int pass = 0; pass < 2; pass++)
+            {
+                StringBuilder output = new StringBuilder();
+                using (XmlWriter writer = XmlWriter.Create(output))
+                {
+                    Assert.Throws<XmlException>(() => failing.WriteTo(writer));
+                }
+                Assert.Equal("", output.ToString());
+            }
         }
 
         [Fact]

@@ -17,7 +17,7 @@ namespace Elnerex.Denali.X5Support
         {
             // The result is the SHA-256 digest as 64 uppercase hex characters with the dashes
             // removed. For example, "AB-01-..." becomes "AB01...".
-            StringBuilder value = new StringBuilder(BitConverter.ToString(new SHA256Managed().ComputeHash(bytes)));
+            StringBuilder value = new StringBuilder(BitConverter.ToString(SHA256.HashData(bytes)));
             value.Replace("-", String.Empty);
             return (value.ToString());
         }

@@ -132,18 +132,19 @@ namespace Elnerex.Denali.X5Support
         }
 
         /// <summary>
-        /// The conversion runs once. Later calls only rewind the stream. An empty result throws,
-        /// and nothing is cached in that case.
+        /// The conversion runs once. Later calls only rewind the stream. An empty or failed result
+        /// throws, and nothing is cached in that case.
         /// </summary>
         private void PrepareDenaliDocumentStream()
         {
             if (_denaliDocumentStream == null)
             {
-                GetDenaliDocument(out _denaliDocumentStream);
-                if (_denaliDocumentStream.Length <= 0)
+                GetDenaliDocument(out MemoryStream denaliDocumentStream);
+                if (denaliDocumentStream.Length <= 0)
                 {
                     throw new InvalidDataException(EmptyXmlMessage);
                 }
+                _denaliDocumentStream = denaliDocumentStream;
             }
             _denaliDocumentStream.Seek(0, SeekOrigin.Begin);
         }

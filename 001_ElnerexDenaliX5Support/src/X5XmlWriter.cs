@@ -87,13 +87,14 @@ namespace Elnerex.Denali.X5Support
         {
             if (_mapDocumentStream == null)
             {
-                // The conversion runs only once per instance. An empty result throws and nothing
-                // is cached.
-                GetMapDocument(out _mapDocumentStream);
-                if (_mapDocumentStream.Length <= 0)
+                // The conversion runs only once per instance. An empty or failed result throws
+                // and nothing is cached.
+                GetMapDocument(out MemoryStream mapDocumentStream);
+                if (mapDocumentStream.Length <= 0)
                 {
                     throw new InvalidDataException(EmptyMapContentMessage);
                 }
+                _mapDocumentStream = mapDocumentStream;
             }
             _mapDocumentStream.Seek(0, SeekOrigin.Begin);
         }
