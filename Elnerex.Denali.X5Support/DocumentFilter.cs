@@ -97,7 +97,7 @@ namespace Elnerex.Denali.X5Support
         {
             if (reader.NodeType == XmlNodeType.Element)
             {
-                   _elements.Push(new X5XmlElement(reader.NamespaceURI, reader.LocalName));
+                _elements.Push(new X5XmlElement(reader.NamespaceURI, reader.LocalName));
                 writer.WriteStartElement(reader.Prefix, reader.LocalName, reader.NamespaceURI);
                 if (reader.MoveToFirstAttribute())
                 {
@@ -127,7 +127,7 @@ namespace Elnerex.Denali.X5Support
                 // Otherwise the stack would leave it open.
                 if (reader.IsEmptyElement)
                 {
-                _elements.Pop();
+                    _elements.Pop();
 
                     writer.WriteEndElement();
                 }
@@ -190,7 +190,7 @@ namespace Elnerex.Denali.X5Support
             //This node is the beginning of the un-nested, root node, so set this node to nesting not occur.
             nestedLevels.Push(false);
 
-            bool happyPath;
+            bool isInsideElement;
             do
             {
                 ReadWriteXmlNode(reader, writer);
@@ -208,8 +208,8 @@ namespace Elnerex.Denali.X5Support
                 }
                 // Read is called only while still nested, so the caller's own Read moves on to the
                 // node that follows the element.
-                happyPath = nestedLevels.Peek() && reader.Read();
-            } while (happyPath);
+                isInsideElement = nestedLevels.Peek() && reader.Read();
+            } while (isInsideElement);
         }
 
         /// <summary>
@@ -235,7 +235,7 @@ namespace Elnerex.Denali.X5Support
         /// </summary>
         protected void ReadWriteBinaryElement(bool isHashAdded)
         {
-            byte[] nonImageBytes = null;
+            byte[] binaryContent = null;
             XmlDocument dataDocument = ReadElementIntoXmlDocument(DocumentReader);
 
             XmlElement dataDocumentElement = dataDocument.DocumentElement;
@@ -247,11 +247,11 @@ namespace Elnerex.Denali.X5Support
                 string fileName = Encoding.UTF8.GetString(dataContents);
                 // The hash and payload are written only when a non-null entry is found. An unknown
                 // name leaves the element as it was.
-                if (Binaries != null && Binaries.TryGetValue(fileName, out nonImageBytes))
+                if (Binaries != null && Binaries.TryGetValue(fileName, out binaryContent))
                 {
-                    if (nonImageBytes != null)
+                    if (binaryContent != null)
                     {
-                        nonImageBytes = ConvertBinary(nonImageBytes);
+                        binaryContent = ConvertBinary(binaryContent);
                         // Add hash for binary content so that downstream consumers can re-validate the hash value
                         if (isHashAdded)
                         {
@@ -259,7 +259,7 @@ namespace Elnerex.Denali.X5Support
                                 dataDocument.CreateAttribute(DenaliModelNamespacePrefix, HashLocalName,
                                                              DenaliModelNamespaceUri);
 
-                            dataHashAttribute.Value = nonImageBytes.CalculateHash();
+                            dataHashAttribute.Value = binaryContent.CalculateHash();
                             dataDocumentElement.SetAttributeNode(dataHashAttribute);
                         }
 
@@ -277,14 +277,14 @@ namespace Elnerex.Denali.X5Support
                                                                 attribute.Value);
                         }
 
-                        DocumentWriter.WriteBase64(nonImageBytes, 0, nonImageBytes.Length);
+                        DocumentWriter.WriteBase64(binaryContent, 0, binaryContent.Length);
                         DocumentWriter.WriteEndElement();
                     }
                 }
             }
 
             // If we didn't find any actual binary content to write as base64, write the original xml content we found
-            if (nonImageBytes == null)
+            if (binaryContent == null)
             {
                 dataDocument.WriteTo(DocumentWriter);
             }
